@@ -15,7 +15,7 @@ namespace API.Models
     /// rows with every value converted to a string.
     /// </summary>
     public class data { 
-         SqlConnection con = new SqlConnection(@"data source=203.0.113.10;initial catalog=schooldb;user id=school;password=<db-password>");
+         SqlConnection con = new SqlConnection(Environment.GetEnvironmentVariable("SCHOOLDB") ?? @"data source=203.0.113.10;initial catalog=schooldb;user id=school;password=<db-password>");
          /// <summary>
          /// Returns at most one row, the count of promotion records for the session with status '1'
          /// in the branch. The inner joins to class_structure and ClassMaster mean a student whose
@@ -407,7 +407,7 @@ ORDER BY
         {
             List<dasboard> lc = new List<dasboard>();
 
-            using (SqlConnection conn = new SqlConnection(@"data source = 203.0.113.10; initial catalog = schooldb; user id = school; password = <db-password>"))
+            using (SqlConnection conn = new SqlConnection(Environment.GetEnvironmentVariable("SCHOOLDB") ?? @"data source = 203.0.113.10; initial catalog = schooldb; user id = school; password = <db-password>"))
             {
                 // Here PunchDate is compared directly with today's date without casting. It
                 // matches only when the stored value has no time part.
