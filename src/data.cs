@@ -911,7 +911,7 @@ GROUP BY
         /// Like feescollect_pending_allmonths, but limited to terms up to and including the current
         /// month, optionally filtered to a single class.
         /// </summary>
-        public List<dasboard> feerec_pending_parm(int classid,int branchid)
+        public List<dasboard> feerec_pending_parm(int classid,int branchid, string sessid)
         {
 
             List<dasboard> lc = new List<dasboard>();
@@ -1047,9 +1047,10 @@ CASE
                 using (SqlCommand cmd = new SqlCommand(str, con1))
                 {
                     cmd.Parameters.AddWithValue("@branchid", branchid);
+                    cmd.Parameters.AddWithValue("@sessid", sessid);
                     if (classid == 0)
                     {
-                        cmd.Parameters.AddWithValue("@ClassID", DBNull.Value);
+                        cmd.Parameters.AddWithValue("@ClassID", 0);
                     }
                     else
                     {

@@ -86,14 +86,27 @@ namespace API.Tests
             Assert.Equal(new[] { "Nursery 2 1 1", "KG 1 1 0" },
                 Rows("defaulter_graphwise?branchid=1&sessid=1", r => $"{r.Classname} {r.totalstudent} {r.paidfees} {r.unpaidfees}"));
 
+        // Collected and pending fees per class and term, up to this month.
+        static readonly string[] FeesUpToThisMonth =
+        {
+            $"KG {Month(-2)} 1 1 1200 1200 0", $"KG {Month(0)} 1 1 1200 1200 0",
+            $"Nursery {Month(-2)} 2 2 2000 2000 0", $"Nursery {Month(-1)} 2 1 1000 2000 1000", $"Nursery {Month(0)} 2 1 1000 2000 1000",
+        };
+
         [Fact]
         public void feescollect_pending_allmonths_gives_collected_and_pending_per_class_and_term() =>
-            Assert.Equal(Sorted(new[]
-            {
-                $"KG {Month(-2)} 1 1 1200 1200 0", $"KG {Month(0)} 1 1 1200 1200 0",
-                $"Nursery {Month(-2)} 2 2 2000 2000 0", $"Nursery {Month(-1)} 2 1 1000 2000 1000",
-                $"Nursery {Month(0)} 2 1 1000 2000 1000", $"Nursery {Month(1)} 2 1 1000 2000 1000",
-            }), Sorted(Rows("feescollect_pending_allmonths?branchid=1&sessid=1", Fees)));
+            Assert.Equal(Sorted(FeesUpToThisMonth.Append($"Nursery {Month(1)} 2 1 1000 2000 1000")),
+                Sorted(Rows("feescollect_pending_allmonths?branchid=1&sessid=1", Fees)));
+
+        [Fact]
+        public void feerec_pending_parm_gives_terms_up_to_this_month_in_month_order_for_all_classes_or_one()
+        {
+            List<dasboard> all = service.Get<List<dasboard>>("feerec_pending_parm?classid=0&branchid=1&sessid=1");
+            Assert.Equal(Sorted(FeesUpToThisMonth), Sorted(all.Select(Fees)));
+            int[] months = all.Select(r => DateTime.ParseExact(r.Monthname, "MMMM", CultureInfo.InvariantCulture).Month).ToArray();
+            Assert.Equal(months.OrderBy(month => month), months);
+            Assert.Equal(Sorted(FeesUpToThisMonth.Where(row => row.StartsWith("KG "))), Sorted(Rows("feerec_pending_parm?classid=2&branchid=1&sessid=1", Fees)));
+        }
 
         [Fact]
         public void get_classname_Month_lists_the_terms_and_each_class_once()

@@ -45,6 +45,6 @@ namespace API.Controllers
         public dasboard.DashboardData get_classname_Month(int branchid, string sessid) => new data().get_classname_Month(branchid, sessid);
 
         [HttpGet]
-        public List<dasboard> feerec_pending_parm(int classid, int branchid) => new data().feerec_pending_parm(classid, branchid);
+        public List<dasboard> feerec_pending_parm(int classid, int branchid, string sessid) => new data().feerec_pending_parm(classid, branchid, sessid);
     }
 }
