@@ -10,12 +10,12 @@ using static API.Models.dasboard;
 namespace API.Models
 {
     /// <summary>
-    /// Each query method reads from the one connection held in con, except
+    /// Each query method reads from a new connection that con gives on each use, except
     /// get_att_staff_day_graphwise, which opens its own. Results come back as lists of dasboard
     /// rows with every value converted to a string.
     /// </summary>
     public class data { 
-         SqlConnection con = new SqlConnection(Environment.GetEnvironmentVariable("SCHOOLDB") ?? @"data source=203.0.113.10;initial catalog=schooldb;user id=school;password=<db-password>");
+         SqlConnection con => new SqlConnection(Environment.GetEnvironmentVariable("SCHOOLDB") ?? @"data source=203.0.113.10;initial catalog=schooldb;user id=school;password=<db-password>");
          /// <summary>
          /// Returns at most one row, the count of promotion records for the session with status '1'
          /// in the branch. The inner joins to class_structure and ClassMaster mean a student whose
@@ -319,7 +319,7 @@ ORDER BY
         {
             List<dasboard> lc = new List<dasboard>();
 
-            using (con)
+            using (SqlConnection con1 = con)
             {
                 // ROW_NUMBER partitioned by employee and day keeps only the earliest punch (rn =
                 // 1). For example, 3 punches by one person today still count as 1 present.
@@ -376,7 +376,7 @@ ORDER BY
 
 ";
 
-                using (SqlCommand cmd = new SqlCommand(str, con))
+                using (SqlCommand cmd = new SqlCommand(str, con1))
                 {
                     cmd.Parameters.AddWithValue("@branchid", branchId);
                     cmd.CommandText = str;
@@ -557,7 +557,7 @@ ORDER BY
          {
 
             List<dasboard> lc = new List<dasboard>();
-            using (con)
+            using (SqlConnection con1 = con)
             {
                 // If no term is named after the current month, @currentFeeReceiptId stays NULL.
                 // The "<" comparison is then never true, no term ids are stored, and the HAVING
@@ -625,7 +625,7 @@ WHERE
 DROP TABLE #storetermid;
 	 
 ";
-                using (SqlCommand cmd = new SqlCommand(str, con))
+                using (SqlCommand cmd = new SqlCommand(str, con1))
                 {
                     cmd.Parameters.AddWithValue("@branchid", branchid);
                     cmd.Parameters.AddWithValue("@sessid", sessid);
@@ -657,11 +657,10 @@ DROP TABLE #storetermid;
         {
 
             List<dasboard> lc = new List<dasboard>();
-            using (con)
+            using (SqlConnection con1 = con)
             {
-                // PaidStatus is 1 when any receipt exists for the student in that term. Each extra
-                // receipt for the same term repeats the student's row, which raises both
-                // TotalStudents and PaidStudents.
+                // PaidStatus is 1 when any receipt exists for the student in that term. DISTINCT
+                // keeps one row per student when the term was paid in several receipts.
                 string str = @"
 
 
@@ -680,7 +679,7 @@ SET @storevar = (SELECT DATENAME(MONTH, GETDATE()));
 );
 	
 WITH FeeStatus AS (
-    SELECT sm.studentid, 
+    SELECT DISTINCT sm.studentid, 
            sm.studentname, 
            cm.ClassNm,
            cm.ClassID,
@@ -707,7 +706,7 @@ FROM FeeStatus
 GROUP BY ClassNm,ClassID
 order by ClassID
 ";
-                using (SqlCommand cmd = new SqlCommand(str, con))
+                using (SqlCommand cmd = new SqlCommand(str, con1))
                 {
                     cmd.Parameters.AddWithValue("@branchid", branchid);
                     cmd.Parameters.AddWithValue("@sessid", sessid);
@@ -741,7 +740,7 @@ order by ClassID
         {
 
             List<dasboard> lc = new List<dasboard>();
-            using (con)
+            using (SqlConnection con1 = con)
             {
                 // TotalClassFee is distinct enrolled students times the generated fee amount. For
                 // example, 30 students × 1500 = 45000; with 30000 received, PendingFees is 15000.
@@ -812,7 +811,7 @@ GROUP BY
     cm.ClassNm, fts.FeeTermName,  smp.ClassStrucID, total_class_fee.total_fee;
 
 ";
-                using (SqlCommand cmd = new SqlCommand(str, con))
+                using (SqlCommand cmd = new SqlCommand(str, con1))
                 {
                     cmd.Parameters.AddWithValue("@branchid", branchid);
                     cmd.Parameters.AddWithValue("@sessid", sessid);

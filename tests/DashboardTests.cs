@@ -61,6 +61,14 @@ namespace API.Tests
             Assert.Equal(new[] { "2" }, Rows("Get_Total_Teacher?branchid=1", r => r.countteacher));
 
         [Fact]
+        public void One_data_instance_answers_more_than_one_query()
+        {
+            var school = new data();
+            Assert.Equal("2", school.Get_Total_Teacher(1).Single().countteacher);
+            Assert.Equal("3", school.Get_Total_Student(1, "1").Single().student);
+        }
+
+        [Fact]
         public void stud_attendance_Daywise_gives_todays_attendance_per_class() =>
             Assert.Equal(new[] { Today + " Nursery 2 1 1", Today + " KG 1 1 0" },
                 Rows("stud_attendance_Daywise?branchid=1&sessid=1", r => $"{r.Date} {r.Classname} {r.totalstudent} {r.Present} {r.Absent}"));
