@@ -1047,14 +1047,7 @@ CASE
                 {
                     cmd.Parameters.AddWithValue("@branchid", branchid);
                     cmd.Parameters.AddWithValue("@sessid", sessid);
-                    if (classid == 0)
-                    {
-                        cmd.Parameters.AddWithValue("@ClassID", 0);
-                    }
-                    else
-                    {
-                        cmd.Parameters.AddWithValue("@ClassID", classid);
-                    }
+                    cmd.Parameters.AddWithValue("@ClassID", classid);
                     SqlDataAdapter da = new SqlDataAdapter(cmd);
                     DataTable dt = new DataTable();
                     da.Fill(dt);
