@@ -5,8 +5,7 @@ using API.Models;
 namespace API.Controllers
 {
     /// <summary>
-    /// One GET action per query of data. Each call uses a new data instance, because every
-    /// method disposes the connection its instance holds.
+    /// One GET action per query of data. Each call uses a new data instance.
     /// </summary>
     [Route("api/dashboard/[action]")]
     public class DashboardController : ControllerBase
